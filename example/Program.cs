@@ -13,8 +13,9 @@ namespace Example
     public static class Program
     {
         private const float FrameSeconds = 0.02f;
-        private static readonly Dictionary<string, Func<string[], float, string>> games =
-            new Dictionary<string, Func<string[], float, string>>();
+        // The players' games, in the order they started.
+        private static readonly OrderedDictionary<string, Func<string[], float, string>> games =
+            new OrderedDictionary<string, Func<string[], float, string>>();
         private static int frame;
 
         public static void Main()
@@ -49,8 +50,6 @@ namespace Example
                     Start(words[1], words.Length > 2 && words[2] == "vanilla");
                     break;
                 case "wait":
-                    // Games run each frame in the order they started (a dictionary keeps that order
-                    // while nothing is removed).
                     int frames = (int)Math.Round(float.Parse(words[1]) / FrameSeconds);
                     for (int i = 0; i < frames; i++)
                     {
