@@ -798,6 +798,12 @@ namespace BatterySquat
                     return;
                 }
 
+                // A guest with Allow Client Charge off sends no request, so it pays nothing either.
+                if (!BatterySquatPlugin.CfgAllowClientCharge.Value && !SemiFunc.IsMasterClientOrSingleplayer())
+                {
+                    return;
+                }
+
                 // Negative stamina costs are clamped to 0, and bars per squat is kept at least 1.
                 float staminaCost = Mathf.Max(0f, BatterySquatPlugin.CfgStaminaCost.Value);
                 int barsPerSquat = Mathf.Max(1, BatterySquatPlugin.CfgBarsPerSquat.Value);

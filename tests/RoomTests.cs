@@ -42,6 +42,7 @@ namespace BatterySquat.Tests
             Assert.Contains("host: stamina 100.00, flashlight 83.33, drone 50.00", output);
             Assert.DoesNotContain("host [Info   :BatterySquat] Charge request viewID=1002", output);
             Assert.Equal(2, Count(output, "guest: stamina 90.00, flashlight 50.00, drone 50.00"));
+            Assert.Equal(2, Count(output, "shy: stamina 100.00, flashlight 50.00, drone 50.00"));
         }
 
         [Fact]
