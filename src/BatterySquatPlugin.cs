@@ -773,11 +773,11 @@ namespace BatterySquat
                     return;
                 }
 
-                bool now = __instance.Crouching;
+                bool crouching = __instance.Crouching;
                 // Only the frame where crouching turns on triggers, so holding crouch charges once
                 // per press.
-                bool risingEdge = now && !prevCrouching;
-                prevCrouching = now;
+                bool risingEdge = crouching && !prevCrouching;
+                prevCrouching = crouching;
 
                 if (!risingEdge)
                 {
