@@ -298,8 +298,8 @@ namespace BatterySquat
             {
                 Log.LogWarning(
                     $"[BatterySquat] Multiplayer/Event Code = {raw} 非法或与保留事件码冲突" +
-                    $"（要求 base+3 < 200，且四连区间避开 REPO 自身的 123/124）。" +
-                    $"已自动回退为 140，请修正 config 后重启游戏。");
+                    "（要求 base+3 < 200，且四连区间避开 REPO 自身的 123/124）。" +
+                    "已自动回退为 140，请修正 config 后重启游戏。");
                 effectiveCode = 140;
             }
             else
